@@ -141,6 +141,8 @@ namespace IntegrationHub
         public void deleteCommunication()
         {
             deleteCommunication(_Communication);
+            GC.SuppressFinalize(this);
+            _instance = null;
         }
         public void reConnect()
         {

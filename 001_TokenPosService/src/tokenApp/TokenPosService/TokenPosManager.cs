@@ -595,6 +595,13 @@ namespace TokenPosService
                 }
             }
 
+            // Otherwise the most recent verdict kept under its basketID.
+            var last = _saleResults.Values.OrderByDescending(r => r.CompletedAt).FirstOrDefault();
+            if (last.Json != null)
+            {
+                return (true, JsonConvert.DeserializeObject<TokenSaleResult>(last.Json), null);
+            }
+
             return (false, null, "No sale result available");
         }
 
