@@ -33,7 +33,7 @@
 #define FLG_BEFORE_MF_PRINTED 0x04
 #define TAX_SLOTS 8
 #define DEPT_SLOTS 12
-#define MAX_INTERFACES 16
+#define MAX_INTERFACES 64
 #define MAX_LINES 100
 #define UNIQUE_ID_LEN 24
 
