@@ -127,17 +127,12 @@ public class InposManager
 
     public (bool success, SaleTotalsDto? totals, string? error) AddMultipleSaleItems(List<SaleItemDto> items)
     {
-        if (items.Count == 0 || items.Count > MAX_ITEMS_PER_CALL)
-        {
-            return (false, null, $"Between 1 and {MAX_ITEMS_PER_CALL} items can be added at once");
-        }
-
         return RunWithTotals((ref InposEcrSaleTotals totals) =>
         {
             var multiple = new InposEcrMultipleSaleItems
             {
                 count = (ushort)items.Count,
-                items = new InposEcrSaleItem[MAX_ITEMS_PER_CALL]
+                items = new InposEcrSaleItem[Math.Max(MAX_ITEMS_PER_CALL, items.Count)]
             };
             for (int i = 0; i < items.Count; i++)
             {
