@@ -112,6 +112,7 @@ public sealed class InposTests : IDisposable
         Assert.Equal(3U, (uint)items["totals"]!["itemCount"]!);
         var deleted = await Post("sale/item/delete-last");
         Assert.Equal(3000UL, (ulong)deleted["totals"]!["totalAmount"]!);
+        Assert.Equal(107UL, (ulong)deleted["totals"]!["totalVat"]!); // 24 + 83: only Cay's 245 goes
         Assert.Equal(3000UL, (ulong)(await Get("sale/totals"))["totals"]!["amountToPay"]!);
 
         var partial = await Post("sale/payment", new { paymentType = Cash, amount = 1000 });

@@ -1,5 +1,5 @@
 // Stand-in for Inpos's InposExt.Net.dll SDK and the ECR behind it (the real SDK is not on NuGet).
-// Only the members InposManager calls, in the SDK's names and shapes (see shared/inposext-facts.md).
+// Only the members InposManager calls, in the SDK's names and shapes.
 // It keeps the ECR's state in memory and computes every answer from what it was sent.
 using System.Net;
 using System.Net.Sockets;
@@ -221,6 +221,7 @@ namespace Inpos
         private static InposSaleType _saleType;
         private static InposEcrSaleTotalsExt _sale;
         private static readonly List<UInt64> ItemAmounts = new();
+        private static readonly List<UInt64> ItemVats = new();
         private static UInt32 _zNo = 1;
         private static UInt32 _nextReceiptNo = 1;
         private static UInt32 _eruNo;
@@ -373,6 +374,7 @@ namespace Inpos
                     return err;
                 _sale = new InposEcrSaleTotalsExt();
                 ItemAmounts.Clear();
+                ItemVats.Clear();
                 _saleType = InposSaleType.SaleWithReceiptType;
                 SetState(InposEcrState.InposEcrSale, InposEcrSaleState.InposSaleWaitingForInput);
                 return err;
@@ -439,7 +441,8 @@ namespace Inpos
                 {
                     var amount = ItemAmounts[^1];
                     ItemAmounts.RemoveAt(ItemAmounts.Count - 1);
-                    _sale.totalVat -= _sale.totalAmount == 0 ? 0 : _sale.totalVat * amount / _sale.totalAmount;
+                    _sale.totalVat -= ItemVats[^1];
+                    ItemVats.RemoveAt(ItemVats.Count - 1);
                     _sale.totalAmount -= amount;
                     _sale.amountToPay = _sale.totalAmount;
                     _sale.itemCount--;
@@ -655,7 +658,9 @@ namespace Inpos
                 long adjustment = item.discountRate != 0 ? total * item.discountRate / 100 : -(long)item.discountAmount;
                 if (total + adjustment <= 0)
                     return Fail(InposExtError.InposInvalidArgumentError, InposExtErrorDetail.InposInvalidDiscountRate);
-                _sale.totalVat = (UInt64)((long)_sale.totalVat * (total + adjustment) / total);
+                var vat = (UInt64)((long)_sale.totalVat * (total + adjustment) / total);
+                ItemVats[^1] = ItemVats[^1] + vat - _sale.totalVat;
+                _sale.totalVat = vat;
                 _sale.totalAmount = (UInt64)(total + adjustment);
                 ItemAmounts[^1] = (UInt64)((long)ItemAmounts[^1] + adjustment);
             }
@@ -669,7 +674,8 @@ namespace Inpos
                     return Fail(InposExtError.InposInvalidArgumentError, InposExtErrorDetail.InposInvalidItemUnitPrice);
                 UInt64 rate = SectionVatRates[item.section - 1];
                 _sale.totalAmount += (UInt64)amount;
-                _sale.totalVat += (UInt64)amount * rate / (10000 + rate);
+                ItemVats.Add((UInt64)amount * rate / (10000 + rate));
+                _sale.totalVat += ItemVats[^1];
                 _sale.itemCount++;
                 ItemAmounts.Add((UInt64)amount);
             }
