@@ -18,6 +18,14 @@ internal static class Http
         return JObject.Parse(await response.Content.ReadAsStringAsync());
     }
 
+    // A POST as a browser page of that origin sends it.
+    public static Task<HttpResponseMessage> PostFrom(this HttpClient client, string origin, string path)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, path);
+        request.Headers.Add("Origin", origin);
+        return client.SendAsync(request);
+    }
+
     public static async Task<JObject> GetJson(this HttpClient client, string path)
     {
         return JObject.Parse(await client.GetStringAsync(path));

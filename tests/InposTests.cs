@@ -173,6 +173,29 @@ public sealed class InposTests : IDisposable
     }
 
     [Fact]
+    public async Task ItemListsLongerThanOneSdkCallAreAddedWhole()
+    {
+        await ConnectToMainMenu();
+        await Post("sale/start");
+        var items = Enumerable.Range(1, 12).Select(i => new { unitPrice = 100 * i, name = "Urun" + i, section = 1 }).ToArray();
+        var added = await Post("sale/items", new { items });
+        Assert.Equal(12U, (uint)added["totals"]!["itemCount"]!);
+        Assert.Equal(7800UL, (ulong)added["totals"]!["totalAmount"]!);
+    }
+
+    [Fact]
+    public async Task OnlyTheDesktopClientsOriginIsServed()
+    {
+        await ConnectToMainMenu();
+        var foreign = await _client.PostFrom("http://example.com", "api/inpos/sale/start");
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, foreign.StatusCode);
+        Assert.Equal("InposEcrMainMenu", (string?)(await Get("ecr-state"))["state"]!["ecrStateName"]);
+
+        var desktop = await _client.PostFrom("file://", "api/inpos/sale/start");
+        Assert.Equal("file://", desktop.Headers.GetValues("Access-Control-Allow-Origin").Single());
+    }
+
+    [Fact]
     public async Task SdkErrorsAreAnsweredWithTheirDetail()
     {
         Assert.Equal("InposNotInitializedError (InposNoErrorDetail)", (string?)(await Post("sale/start"))["error"]);

@@ -1,4 +1,6 @@
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -90,6 +92,17 @@ public sealed class TokenTests : IDisposable
     }
 
     [Fact]
+    public async Task AskingForTheLastSaleLeavesTheWaitingSaleAlone()
+    {
+        await Post("connect");
+        var manager = _factory.Services.GetRequiredService<TokenPosService.TokenPosManager>();
+        var sale = manager.SendBasketAsync(JsonConvert.SerializeObject(Basket("B-102", Cash(2250))));
+        manager.GetLastSaleResult();
+        Assert.Same(sale, await Task.WhenAny(sale, Task.Delay(5000)));
+        Assert.Equal("B-102", (await sale).result!.BasketID);
+    }
+
+    [Fact]
     public async Task UncoveredBasketFailsWithoutWaiting()
     {
         await Post("connect");
@@ -143,6 +156,17 @@ public sealed class TokenTests : IDisposable
         // A fresh communication object: the device answers on it again.
         Assert.True((bool)(await Post("connect"))["success"]!);
         Assert.Equal(0, (int)(await Post("basket", Basket("B-400", Cash(2250))))["result"]!["status"]!);
+    }
+
+    [Fact]
+    public async Task OnlyTheDesktopClientsOriginIsServed()
+    {
+        var foreign = await _client.PostFrom("http://example.com", "api/token/connect");
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, foreign.StatusCode);
+        Assert.False((bool)(await Get("status"))["isInitialized"]!);
+
+        var desktop = await _client.PostFrom("file://", "api/token/connect");
+        Assert.Equal("file://", desktop.Headers.GetValues("Access-Control-Allow-Origin").Single());
     }
 
     [Fact]

@@ -129,18 +129,27 @@ public class InposManager
     {
         return RunWithTotals((ref InposEcrSaleTotals totals) =>
         {
-            var multiple = new InposEcrMultipleSaleItems
+            // The SDK takes at most MAX_ITEMS_PER_CALL items a call: longer lists go in batches.
+            InposExtError err;
+            int first = 0;
+            do
             {
-                count = (ushort)items.Count,
-                items = new InposEcrSaleItem[Math.Max(MAX_ITEMS_PER_CALL, items.Count)]
-            };
-            for (int i = 0; i < items.Count; i++)
-            {
-                multiple.items[i] = ToSdkItem(items[i]);
-            }
+                var batch = items.Skip(first).Take(MAX_ITEMS_PER_CALL).ToList();
+                var multiple = new InposEcrMultipleSaleItems
+                {
+                    count = (ushort)batch.Count,
+                    items = new InposEcrSaleItem[MAX_ITEMS_PER_CALL]
+                };
+                for (int i = 0; i < batch.Count; i++)
+                {
+                    multiple.items[i] = ToSdkItem(batch[i]);
+                }
 
-            var err = InposExt.AddMultipleSaleItems(TIMEOUT_DEFAULT, ref multiple, ref totals);
-            _logger.LogInformation("AddMultipleSaleItems: {Added}/{Requested} items added", multiple.count, items.Count);
+                err = InposExt.AddMultipleSaleItems(TIMEOUT_DEFAULT, ref multiple, ref totals);
+                _logger.LogInformation("AddMultipleSaleItems: {Added}/{Requested} items added", first + multiple.count, items.Count);
+                first += MAX_ITEMS_PER_CALL;
+            }
+            while (err == InposExtError.InposNoError && first < items.Count);
             return err;
         });
     }

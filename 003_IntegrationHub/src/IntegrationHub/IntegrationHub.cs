@@ -86,7 +86,8 @@ namespace IntegrationHub
 
         ~POSCommunication()
         {
-            deleteCommunication(_Communication);
+            if (_Communication != 0)
+                deleteCommunication(_Communication);
         }
 
         public int getActiveDeviceIndex()

@@ -1715,7 +1715,7 @@ public class IngenicoManager
         //      → otherwise: "active".
         //   IsAmbiguousError: "communication_error", handle preserved.
         //   IsHandleError: handle cleared, falls through to GetLastTransInfo.
-        //   GetLastTransInfo OK → "completed"; otherwise "communication_error" while
+        //   GetLastTransInfo OK, no handle left → "completed"; otherwise "communication_error" while
         //   a handle is still tracked, else "none".
         public async Task<object> RecoverTransaction()
         {
@@ -1829,7 +1829,7 @@ public class IngenicoManager
 
                     byte[] lastTransOut = new byte[65536];
                     uint lastRetcode = Json_FP3_GetLastTransInfo(_interfaceHandle, lastTransOut, lastTransOut.Length, TIMEOUT_DEFAULT);
-                    if (lastRetcode == ERR_SUCCESS)
+                    if (lastRetcode == ERR_SUCCESS && _transactionHandle == 0)
                     {
                         var lastTrans = ParseJsonResponse(lastTransOut);
                         _transactionHandle = 0;
@@ -1838,7 +1838,7 @@ public class IngenicoManager
 
                     if (_transactionHandle != 0)
                     {
-                        _logger.LogWarning("RecoverTransaction: both GetTicket and GetLastTransInfo failed — preserving handle");
+                        _logger.LogWarning("RecoverTransaction: GetTicket failed for the tracked handle — preserving handle");
                         return (object)new { success = false, trxStatus = "communication_error", error = "Cannot communicate with device" };
                     }
 

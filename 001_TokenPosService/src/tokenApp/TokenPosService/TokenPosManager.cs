@@ -579,7 +579,7 @@ namespace TokenPosService
         public (bool success, TokenSaleResult? result, string? error) GetLastSaleResult()
         {
             // Look through pending callbacks for a sale result
-            if (_pendingCallbacks.TryRemove(TYPE_SALE_INFO, out var tcs))
+            if (_pendingCallbacks.TryGetValue(TYPE_SALE_INFO, out var tcs))
             {
                 if (tcs.Task.IsCompletedSuccessfully)
                 {
