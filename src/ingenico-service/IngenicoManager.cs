@@ -378,7 +378,7 @@ public class IngenicoManager
             {
                 uint result = operation();
 
-                // WL-SERVICE-015: COMM_BUSY/DEVICE_BUSY — wait and retry
+                // COMM_BUSY/DEVICE_BUSY — wait and retry
                 if (result == ERR_DEVICE_BUSY || result == ERR_COMM_BUSY)
                 {
                     if (attempt < maxRetries)
@@ -428,7 +428,7 @@ public class IngenicoManager
             return t == "card" || t == "meal_card" || t == "yemek_ceki" || t == "mobile";
         }
 
-        // ==================== 1. CREATE INTERFACE — WL-SERVICE-001 ====================
+        // ==================== CREATE INTERFACE ====================
         public async Task<object> CreateInterface(string interfaceId, InterfaceConfig config)
         {
             return await Task.Run(() =>
@@ -459,7 +459,7 @@ public class IngenicoManager
                     // Create new interface
                     uint phInt = 0;
 
-                    // WL-SERVICE-001: Build JSON with VML and EMV enabled
+                    // Build JSON with VML and EMV enabled
                     var jsonConfig = new
                     {
                         isTcpConnection = config.IsTcpConnection ? (byte)1 : (byte)0,
@@ -507,7 +507,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== 2. START TRANSACTION — WL-SERVICE-003/vil-001 ====================
+        // ==================== START TRANSACTION ====================
         public async Task<object> StartTransaction(int ticketType = 1)
         {
             return await Task.Run(async () =>
@@ -556,7 +556,7 @@ public class IngenicoManager
                         retcode = TryStartTransaction(out hTrx);
                     }
 
-                    // WL-SERVICE-004: Pairing required - auto-pair if data available
+                    // Pairing required - auto-pair if data available
                     if (retcode == ERR_PAIRING_REQUIRED && _lastPairingData != null)
                     {
                         _logger.LogInformation("Pairing required, auto-pairing...");
@@ -659,7 +659,7 @@ public class IngenicoManager
         private uint TryStartTransaction(out ulong hTrx)
         {
             hTrx = 0;
-            // WL-SERVICE-003: isBackground=0 (FALSE)
+            // isBackground=0 (FALSE)
             byte isBackground = 0;
 
             // Unique ID buffer: filled by the DLL, logged, then overridden with all 0xFF
@@ -672,13 +672,13 @@ public class IngenicoManager
             }
             _logger.LogWarning("TryStartTransaction: uniqueId OVERRIDDEN to all-0xFF");
 
-            // WL-SERVICE-003: All optional params NULL (0)
+            // All optional params NULL (0)
             return FP3_Start(_interfaceHandle, ref hTrx, isBackground,
                 uniqueId, 24, null, 0, null, 0,
                 TIMEOUT_DEFAULT);
         }
 
-        // ==================== 3. ADD ITEM — WL-SERVICE-021/022 ====================
+        // ==================== ADD ITEM ====================
         public async Task<object> AddItem(ItemData item)
         {
             return await Task.Run(async () =>
@@ -738,7 +738,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== 3b. ADD CONSECUTIVE ITEMS — WL-SERVICE-021/022 ====================
+        // ==================== ADD CONSECUTIVE ITEMS ====================
         public async Task<object> AddItems(List<ItemData> items)
         {
             return await Task.Run(async () =>
@@ -812,7 +812,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== 4. PROCESS PAYMENT — WL-SERVICE-031 ====================
+        // ==================== PROCESS PAYMENT ====================
         public async Task<object> ProcessPayment(PaymentData payment)
         {
             return await Task.Run(async () =>
@@ -822,15 +822,15 @@ public class IngenicoManager
                     if (_transactionHandle == 0)
                         return (object)new { success = false, error = "No active transaction" };
 
-                    // WL-SERVICE-020/021: Full payment structure with proper defaults
+                    // Full payment structure with proper defaults
                     // From ExEcrDev.bas: Paymentlist is "FIXED PART OF STRUCT: DON'T CHANGE" (12 bytes for 6 shorts)
                     var paymentReq = new
                     {
                         paymentType = MapPaymentType(payment.Type),
-                        subtype = (uint)payment.Subtype,     // WL-SERVICE-022: Subtype for fiscal classification
+                        subtype = (uint)payment.Subtype,     // Subtype for fiscal classification
                         amount = (uint)(payment.Amount * 100),
                         digits = 0,
-                        currency = (ushort)949, // WL-SERVICE-021: TL currency (949)
+                        currency = (ushort)949, // TL currency (949)
                         bankID = (ushort)payment.BankId,
                         installments = (ushort)payment.Installments,
                         reserved = new byte[8],
@@ -961,7 +961,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== 5. VOID TRANSACTION — WL-SERVICE-010 ====================
+        // ==================== VOID TRANSACTION ====================
         /// <summary>
         /// Safe void: read the live ticket → void each recorded payment → VoidAll → Close.
         ///
@@ -1054,14 +1054,14 @@ public class IngenicoManager
                         return (object)new { success = false, error = GetErrorMsg(retcode), errorCode = retcode, errorType = "payment_found" };
                     }
 
-                    // WL-SERVICE-013: ALREADY_DONE = 0x12 - transaction already voided, still need to Close
+                    // ALREADY_DONE = 0x12 - transaction already voided, still need to Close
                     if (retcode != ERR_SUCCESS && !IsAlreadyDone(retcode))
                     {
                         string errorMsg = GetErrorMsg(retcode);
                         _logger.LogWarning("VoidAll returned: {Error} — will still try to close", errorMsg);
                     }
 
-                    // WL-SERVICE-009: Close transaction after void (mandatory)
+                    // Close transaction after void (mandatory)
                     // ALREADY_DONE and other errors are non-critical - we still need to release the handle
                     byte[] closeOut = new byte[4096];
                     uint closeRetcode = Json_FP3_Close(_interfaceHandle, _transactionHandle, closeOut, closeOut.Length, TIMEOUT_DEFAULT);
@@ -1276,7 +1276,7 @@ public class IngenicoManager
                     await Task.Delay(BUSY_RETRY_DELAY_MS);
                 }
             }
-            // WL-SERVICE-012: ALREADY_DONE = success (receipt already printed)
+            // ALREADY_DONE = success (receipt already printed)
             if (printMFRetcode != ERR_SUCCESS && !IsAlreadyDone(printMFRetcode))
             {
                 // Ambiguous errors — go straight to GetTicket verification
@@ -1312,7 +1312,7 @@ public class IngenicoManager
                 }
                 else
                 {
-                    // WL-SERVICE-017: PrintMF failed — cashier must remove paper and reprint.
+                    // PrintMF failed — cashier must remove paper and reprint.
                     // DO NOT Close — transaction stays active so reprint is possible.
                     string printMfErrorType = IsPaperOrTimeoutError(printMFRetcode) ? "paper_out" : "post_fiscal_mark";
                     _logger.LogError("PrintMF failed after retries: {Error} (errorType={Type})", GetErrorMsg(printMFRetcode), printMfErrorType);
@@ -1321,7 +1321,7 @@ public class IngenicoManager
             }
 
             _logger.LogInformation("PrintMFAndClose: Close...");
-            // WL-SERVICE-017: Close ONLY after successful PrintMF
+            // Close ONLY after successful PrintMF
             byte[] closeOut = new byte[4096];
             uint closeRetcode = Json_FP3_Close(_interfaceHandle, _transactionHandle, closeOut, 4096, TIMEOUT_DEFAULT);
 
@@ -1339,7 +1339,7 @@ public class IngenicoManager
             }
         }
 
-        // ==================== 6. CLOSE TRANSACTION — WL-SERVICE-017 ====================
+        // ==================== CLOSE TRANSACTION ====================
         public async Task<object> CloseTransaction()
         {
             return await Task.Run(async () =>
@@ -1349,7 +1349,7 @@ public class IngenicoManager
                     if (_transactionHandle == 0)
                         return (object)new { success = false, error = "No active transaction" };
 
-                    // WL-SERVICE-017: PrintTotalsAndPayments first
+                    // PrintTotalsAndPayments first
                     _logger.LogInformation("CloseTransaction: PrintTotalsAndPayments...");
                     uint retcode = await ExecuteWithBusyRetry(() =>
                         FP3_PrintTotalsAndPayments(_interfaceHandle, _transactionHandle, TIMEOUT_DEFAULT),
@@ -1458,7 +1458,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== 7. TEST CONNECTION — vil-003 ====================
+        // ==================== TEST CONNECTION ====================
         public async Task<object> TestConnection()
         {
             return await Task.Run(() =>
@@ -1545,7 +1545,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== 8. CLEANUP ====================
+        // ==================== CLEANUP ====================
         public async Task<object> Cleanup()
         {
             return await Task.Run(() =>
@@ -1569,7 +1569,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== 9. START PAIRING — WL-SERVICE-004 ====================
+        // ==================== START PAIRING ====================
         /// <summary>
         /// Enhanced JSON builder per Ingenico EXECR3 protocol documentation.
         /// Required fields: orderNumber, date (YYYYMMDD), time (HHmmss)
@@ -1598,7 +1598,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== 10. CHECK PAIRING STATUS ====================
+        // ==================== CHECK PAIRING STATUS ====================
         public async Task<object> CheckPairingStatus()
         {
             return await Task.Run(() =>
@@ -1625,7 +1625,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== 11. GET TICKET DATA ====================
+        // ==================== GET TICKET DATA ====================
         public async Task<object> GetTicket()
         {
             return await Task.Run(async () =>
@@ -1669,7 +1669,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== 12. GET LAST TRANS INFO ====================
+        // ==================== GET LAST TRANS INFO ====================
         public async Task<object> GetLastTransInfo()
         {
             return await Task.Run(async () =>
@@ -1704,7 +1704,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== 13. RECOVER TRANSACTION ====================
+        // ==================== RECOVER TRANSACTION ====================
         // Decides what to do with a transaction the POS lost track of.
         //
         // Branches:
@@ -2464,8 +2464,8 @@ public class IngenicoManager
                 deptIndex,                          // Resolved from VAT percent (see comment above)
                 reserved2 = (byte)0,
                 price = (uint)(item.Price * 100),
-                currency = (ushort)949, // WL-SERVICE-021: TL
-                count = (uint)(item.Quantity * 1000), // WL-SERVICE-021: Multiply by 1000
+                currency = (ushort)949, // TL
+                count = (uint)(item.Quantity * 1000), // Multiply by 1000
                 discount = (uint)0,
                 step = (byte)3,
                 forceZeroMoney = (byte)0,
@@ -2713,7 +2713,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== VOID METHODS — WL-SERVICE-011 ====================
+        // ==================== VOID METHODS ====================
         public async Task<object> VoidItem(int index, decimal quantity = 0)
         {
             return await Task.Run(async () =>
@@ -2723,7 +2723,7 @@ public class IngenicoManager
                     if (_transactionHandle == 0)
                         return (object)new { success = false, error = "No active transaction" };
 
-                    // WL-SERVICE-011: Json_FP3_VoidItem(hInt, hTrx, Index, ItemCount, ItemCountPrecision, ...)
+                    // Json_FP3_VoidItem(hInt, hTrx, Index, ItemCount, ItemCountPrecision, ...)
                     ulong itemCount = quantity > 0 ? (ulong)(quantity * 1000) : 0;
                     byte countPrecision = 3; // 1000 = quantity precision
 
@@ -2791,7 +2791,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== GIDER PUSULASI — WL-SERVICE-025 ====================
+        // ==================== GIDER PUSULASI ====================
         public async Task<object> SendGiderPusulasi(GiderPusulasiData data)
         {
             return await Task.Run(async () =>
@@ -2801,17 +2801,17 @@ public class IngenicoManager
                     if (_transactionHandle == 0)
                         return (object)new { success = false, error = "No active transaction" };
 
-                    // WL-SERVICE-025: GiderPusulasiJSONStruct fields:
+                    // GiderPusulasiJSONStruct fields:
                     // amount(uint), kDVPercent(ushort), TeknikServis(128), Taraf(128), Adet(ushort), Nevi(128), KDVDahil(int)
                     var jsonGP = new
                     {
-                        amount = (uint)(data.Amount * 100), // WL-SERVICE-025: float->uint
+                        amount = (uint)(data.Amount * 100), // float->uint
                         kDVPercent = (ushort)data.KDVPercent,
                         TeknikServis = data.TeknikServis ?? "",
                         Taraf = data.Taraf ?? "",
                         Adet = (ushort)data.Adet,
                         Nevi = data.Nevi ?? "",
-                        KDVDahil = data.KDVDahil ? 1 : 0  // WL-SERVICE-025: int (0/1)
+                        KDVDahil = data.KDVDahil ? 1 : 0  // int (0/1)
                     };
 
                     string gpJson = Newtonsoft.Json.JsonConvert.SerializeObject(jsonGP);
@@ -2843,7 +2843,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== CUSTOMER AVANS (DEPOSIT) — WL-SERVICE-026 ====================
+        // ==================== CUSTOMER AVANS (DEPOSIT) ====================
         public async Task<object> CustomerAvans(CustomerAvansData data)
         {
             return await Task.Run(async () =>
@@ -2853,8 +2853,8 @@ public class IngenicoManager
                     if (_transactionHandle == 0)
                         return (object)new { success = false, error = "No active transaction" };
 
-                    // WL-SERVICE-026: Json_FP3_CustomerAvans(hInt, hTrx, Amount, szJsonTicket_Out, szJsonTicketLen_Out, szCustomerName, szTckn, szVkn, timeout)
-                    uint amount = (uint)(data.Amount * 100); // WL-SERVICE-026: float->uint (kurus)
+                    // Json_FP3_CustomerAvans(hInt, hTrx, Amount, szJsonTicket_Out, szJsonTicketLen_Out, szCustomerName, szTckn, szVkn, timeout)
+                    uint amount = (uint)(data.Amount * 100); // float->uint (kurus)
 
                     byte[] customerName = Encoding.UTF8.GetBytes(data.CustomerName + "\0");
                     byte[] tckn = Encoding.UTF8.GetBytes(data.Tckn + "\0");
@@ -2890,7 +2890,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== MATRAHSIZ (NON-TAXABLE) — WL-SERVICE-027 ====================
+        // ==================== MATRAHSIZ (NON-TAXABLE) ====================
         public async Task<object> Matrahsiz(MatrahsizData data)
         {
             return await Task.Run(async () =>
@@ -2900,9 +2900,9 @@ public class IngenicoManager
                     if (_transactionHandle == 0)
                         return (object)new { success = false, error = "No active transaction" };
 
-                    // WL-SERVICE-027: Json_FP3_Matrahsiz(hInt, hTrx, szTck, SubtypeOfTaxException(ushort), MatrahsizAmount(int), ...)
+                    // Json_FP3_Matrahsiz(hInt, hTrx, szTck, SubtypeOfTaxException(ushort), MatrahsizAmount(int), ...)
                     byte[] szTck = Encoding.UTF8.GetBytes(data.TckNo + "\0");
-                    int matrahsizAmount = (int)(data.Amount * 100); // WL-SERVICE-027: float->int (kurus)
+                    int matrahsizAmount = (int)(data.Amount * 100); // float->int (kurus)
 
                     byte[] ticketOut = new byte[65536];
 
@@ -2937,7 +2937,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== GET KDV INFO — WL-SERVICE-028 ====================
+        // ==================== GET KDV INFO ====================
         public async Task<object> GetKDVInfo()
         {
             return await Task.Run(async () =>
@@ -2949,7 +2949,7 @@ public class IngenicoManager
 
                     byte[] jsonKDVInfoOut = new byte[65536];
 
-                    // WL-SERVICE-028: Json_FP3_GetAllowedKDVInfo(hInt, szJsonAllowedKdvInfo_Out, JsonAllowedKdvInfoLen_Out, timeout)
+                    // Json_FP3_GetAllowedKDVInfo(hInt, szJsonAllowedKdvInfo_Out, JsonAllowedKdvInfoLen_Out, timeout)
                     uint retcode = await ExecuteWithBusyRetry(() =>
                         Json_FP3_GetAllowedKDVInfo(_interfaceHandle,
                             jsonKDVInfoOut, jsonKDVInfoOut.Length,
@@ -2976,7 +2976,7 @@ public class IngenicoManager
             });
         }
 
-        // ==================== GET DEPARTMENTS — WL-SERVICE-051 ====================
+        // ==================== GET DEPARTMENTS ====================
         public async Task<object> GetDepartments()
         {
             return await Task.Run(async () =>
@@ -3027,7 +3027,7 @@ public class IngenicoManager
         {
             var now = DateTime.Now;
 
-            // WL-SERVICE-004: Build enhanced JSON per EXECR3 documentation
+            // Build enhanced JSON per EXECR3 documentation
             // Required fields: orderNumber, date (YYYYMMDD), time (HHmmss)
             var jsonData = new
             {
