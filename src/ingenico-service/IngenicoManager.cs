@@ -674,7 +674,7 @@ public class IngenicoManager
 
             // All optional params NULL (0)
             return FP3_Start(_interfaceHandle, ref hTrx, isBackground,
-                uniqueId, 24, null, 0, null, 0,
+                uniqueId, uniqueId.Length, null, 0, null, 0,
                 TIMEOUT_DEFAULT);
         }
 
@@ -697,7 +697,7 @@ public class IngenicoManager
 
                     uint retcode = await ExecuteWithBusyRetry(() =>
                         Json_FP3_ItemSale(_interfaceHandle, _transactionHandle,
-                            jsonItem, jsonItemOut, 4096, jsonTicketOut, 65536,
+                            jsonItem, jsonItemOut, jsonItemOut.Length, jsonTicketOut, jsonTicketOut.Length,
                             TIMEOUT_DEFAULT),
                         $"ItemSale ({item.Name})"
                     );
@@ -763,7 +763,7 @@ public class IngenicoManager
 
                         uint retcode = await ExecuteWithBusyRetry(() =>
                             Json_FP3_ItemSale(_interfaceHandle, _transactionHandle,
-                                jsonItem, jsonItemOut, 4096, jsonTicketOut, 65536,
+                                jsonItem, jsonItemOut, jsonItemOut.Length, jsonTicketOut, jsonTicketOut.Length,
                                 TIMEOUT_DEFAULT),
                             $"ItemSale ({item.Name})"
                         );
@@ -862,8 +862,8 @@ public class IngenicoManager
                     int timeout = IsCardLikePayment(payment.Type) ? TIMEOUT_CARD : TIMEOUT_DEFAULT;
                     uint retcode = await ExecuteWithBusyRetry(() =>
                         Json_FP3_Payment(_interfaceHandle, _transactionHandle,
-                            jsonPayReq, jsonPayReqOut, 4096,
-                            jsonTicketOut, 65536, timeout),
+                            jsonPayReq, jsonPayReqOut, jsonPayReqOut.Length,
+                            jsonTicketOut, jsonTicketOut.Length, timeout),
                         $"Payment ({payment.Type})"
                     );
 
@@ -1323,7 +1323,7 @@ public class IngenicoManager
             _logger.LogInformation("PrintMFAndClose: Close...");
             // Close ONLY after successful PrintMF
             byte[] closeOut = new byte[4096];
-            uint closeRetcode = Json_FP3_Close(_interfaceHandle, _transactionHandle, closeOut, 4096, TIMEOUT_DEFAULT);
+            uint closeRetcode = Json_FP3_Close(_interfaceHandle, _transactionHandle, closeOut, closeOut.Length, TIMEOUT_DEFAULT);
 
             _transactionHandle = 0;
 
@@ -1469,7 +1469,7 @@ public class IngenicoManager
                         return (object)new { success = false, error = "Interface not created" };
 
                     byte[] echoOut = new byte[4096];
-                    uint retcode = Json_FP3_Echo(_interfaceHandle, echoOut, 4096, TIMEOUT_DEFAULT);
+                    uint retcode = Json_FP3_Echo(_interfaceHandle, echoOut, echoOut.Length, TIMEOUT_DEFAULT);
 
                     if (retcode == ERR_SUCCESS)
                     {
@@ -1514,7 +1514,7 @@ public class IngenicoManager
 
                     // Use Echo to check device status - this includes paper status
                     byte[] echoOut = new byte[4096];
-                    uint retcode = Json_FP3_Echo(_interfaceHandle, echoOut, 4096, TIMEOUT_DEFAULT);
+                    uint retcode = Json_FP3_Echo(_interfaceHandle, echoOut, echoOut.Length, TIMEOUT_DEFAULT);
 
                     if (retcode == ERR_SUCCESS)
                     {
@@ -1929,7 +1929,7 @@ public class IngenicoManager
 
                 uint rc = Json_FP3_GetTaxRates_Int(
                     _interfaceHandle,
-                    (byte)0,
+                    0,
                     ref totalRates,
                     ref receivedRates,
                     jsonIn, jsonOut, jsonOut.Length,
@@ -2001,7 +2001,7 @@ public class IngenicoManager
 
                 uint rc = Json_FP3_GetDepartments_Int(
                     _interfaceHandle,
-                    offsetOfDepartments: (byte)0,
+                    offsetOfDepartments: 0,
                     ref totalDepts,
                     ref receivedDepts,
                     jsonIn, jsonOut, jsonOut.Length,
@@ -2688,7 +2688,7 @@ public class IngenicoManager
 
                     uint retcode = await ExecuteWithBusyRetry(() =>
                         Json_FP3_Minus(_interfaceHandle, _transactionHandle, amountInKurus, szText,
-                            ticketOut, 65536, (ushort)itemIndex, TIMEOUT_DEFAULT),
+                            ticketOut, ticketOut.Length, (ushort)itemIndex, TIMEOUT_DEFAULT),
                         $"Minus (item {itemIndex})"
                     );
 
