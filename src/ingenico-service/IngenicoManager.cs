@@ -2067,15 +2067,15 @@ public class IngenicoManager
                 }
 
                 // 18% falls back to the slot keyed 20.
-                if (roundedPct == 18 && map.TryGetValue(TICKET_TYPE_TAXFREE, out var taxfree))
+                if (roundedPct == 18 && map.TryGetValue(20, out var twentyPctDept))
                 {
-                    deptIndex = taxfree;
+                    deptIndex = twentyPctDept;
                     return true;
                 }
-                if (roundedPct == 8 && map.TryGetValue(10, out var fallbackPct))
+                if (roundedPct == 8 && map.TryGetValue(10, out var tenPctDept))
                 {
                     // 8% falls back to the 10% slot.
-                    deptIndex = fallbackPct;
+                    deptIndex = tenPctDept;
                     return true;
                 }
             }
