@@ -2251,10 +2251,7 @@ public class IngenicoManager
             }
 
             // Step 1 — read the root.
-            var readRootTry = ReadDepartmentsRoot();
-            bool   readOk          = readRootTry.OK;
-            JObject? rootJson      = readRootTry.Root;
-            string?  rawDepts      = readRootTry.RawResponse;
+            var (readOk, rootJson, rawDepts) = ReadDepartmentsRoot();
             if (!readOk || rootJson == null)
             {
                 _logger.LogWarning(
