@@ -478,7 +478,7 @@ public class IngenicoManager
                         framingDelayInMs = (uint)200,
                         controlEMvRelatedMessages = (byte)1
                     };
-                    string jsonStr = Newtonsoft.Json.JsonConvert.SerializeObject(jsonConfig);
+                    string jsonStr = JsonConvert.SerializeObject(jsonConfig);
                     byte[] jsonData = Encoding.UTF8.GetBytes(jsonStr + "\0");
                     byte isDefault = config.IsDefault ? (byte)1 : (byte)0;
 
@@ -563,7 +563,7 @@ public class IngenicoManager
                         var pairResult = DoPairing(_lastPairingData);
 
                         // Check if pairing succeeded
-                        string pairJson = Newtonsoft.Json.JsonConvert.SerializeObject(pairResult);
+                        string pairJson = JsonConvert.SerializeObject(pairResult);
                         if (pairJson.Contains("\"success\":true", StringComparison.OrdinalIgnoreCase))
                         {
                             _logger.LogInformation("Auto-pairing succeeded, retrying transaction...");
@@ -689,7 +689,7 @@ public class IngenicoManager
                         return (object)new { success = false, error = "No active transaction" };
 
                     var itemData = BuildItemData(item);
-                    string itemJson = Newtonsoft.Json.JsonConvert.SerializeObject(itemData);
+                    string itemJson = JsonConvert.SerializeObject(itemData);
 
                     byte[] jsonItem = Encoding.UTF8.GetBytes(itemJson + "\0");
                     byte[] jsonItemOut = new byte[4096];
@@ -753,7 +753,7 @@ public class IngenicoManager
                     foreach (var item in items)
                     {
                         var itemData = BuildItemData(item);
-                        string itemJson = Newtonsoft.Json.JsonConvert.SerializeObject(itemData);
+                        string itemJson = JsonConvert.SerializeObject(itemData);
 
                         _logger.LogDebug("ItemSale JSON: {Json}", itemJson);
 
@@ -850,7 +850,7 @@ public class IngenicoManager
                         reserved01 = (byte)0
                     };
 
-                    string paymentJson = Newtonsoft.Json.JsonConvert.SerializeObject(paymentReq);
+                    string paymentJson = JsonConvert.SerializeObject(paymentReq);
                     byte[] jsonPayReq = Encoding.UTF8.GetBytes(paymentJson + "\0");
                     byte[] jsonPayReqOut = new byte[4096];
                     byte[] jsonTicketOut = new byte[65536];
@@ -1145,7 +1145,7 @@ public class IngenicoManager
                 }
 
                 var ticket = ParseJsonResponse(ticketOut);
-                if (ticket is Newtonsoft.Json.Linq.JObject ticketObj)
+                if (ticket is JObject ticketObj)
                 {
                     var flagsToken = ticketObj["transactionFlags"] ?? ticketObj["TransactionFlags"];
                     if (flagsToken != null)
@@ -1181,7 +1181,7 @@ public class IngenicoManager
                 if (retcode == ERR_SUCCESS)
                 {
                     var ticket = ParseJsonResponse(ticketOut);
-                    if (ticket is Newtonsoft.Json.Linq.JObject ticketObj)
+                    if (ticket is JObject ticketObj)
                     {
                         var paymentArray = GetPaymentArray(ticketObj);
                         if (paymentArray != null)
@@ -1478,7 +1478,7 @@ public class IngenicoManager
 
                         // Check device state from echo response
                         bool hasPaper = true;
-                        if (responseData is Newtonsoft.Json.Linq.JObject echoObj && echoObj["status"] != null)
+                        if (responseData is JObject echoObj && echoObj["status"] != null)
                         {
                             uint deviceState = echoObj["status"]!.ToObject<uint>();
                             hasPaper = (deviceState & STATE_BIT_NO_PAPER) == 0;
@@ -1521,7 +1521,7 @@ public class IngenicoManager
                         var responseData = ParseJsonResponse(echoOut);
                         bool hasPaper = true;
 
-                        if (responseData is Newtonsoft.Json.Linq.JObject echoObj && echoObj["status"] != null)
+                        if (responseData is JObject echoObj && echoObj["status"] != null)
                         {
                             uint deviceState = echoObj["status"]!.ToObject<uint>();
                             hasPaper = (deviceState & STATE_BIT_NO_PAPER) == 0;
@@ -1787,7 +1787,7 @@ public class IngenicoManager
                                         closed = true;
                                     }
                                 }
-                                Ex12Log($"[EX12] RecoverTransaction: CloseTransaction closed={closed}, result={Newtonsoft.Json.JsonConvert.SerializeObject(closeResult)}");
+                                Ex12Log($"[EX12] RecoverTransaction: CloseTransaction closed={closed}, result={JsonConvert.SerializeObject(closeResult)}");
                                 return (object)new { success = true, trxStatus = closed ? "completed_paid" : "active_paid", ticket = ticket, lastPayment = lastPayment, closeResult = closeResult };
                             }
 
@@ -1948,14 +1948,14 @@ public class IngenicoManager
                     "ReadTaxRatePercents: total={T} recv={R} json={J}",
                     totalRates, receivedRates, rateJson);
 
-                var arr = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JArray>(rateJson);
+                var arr = JsonConvert.DeserializeObject<JArray>(rateJson);
                 if (arr == null) return null;
 
                 int wantedCount = receivedRates > 0 ? Math.Min(receivedRates, arr.Count) : arr.Count;
                 var pcts = new List<int>();
                 for (int i = 0; i < wantedCount; i++)
                 {
-                    var tokObj = arr[i] as Newtonsoft.Json.Linq.JObject;
+                    var tokObj = arr[i] as JObject;
                     var taxToken = tokObj?["taxRate"];
                     if (taxToken == null) taxToken = tokObj?["TaxRate"];
                     // VAT is stored in 1/100 units: 1%=100, 10%=1000, 20%=2000.
@@ -2020,7 +2020,7 @@ public class IngenicoManager
                     "ReadDepartmentTaxIndices: total={T} recv={R} json={J}",
                     totalDepts, receivedDepts, json);
 
-                var arr = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JArray>(json);
+                var arr = JsonConvert.DeserializeObject<JArray>(json);
                 if (arr == null) return null;
 
                 // numberOfDepartmentsReceived tells how many entries in `arr` are
@@ -2029,7 +2029,7 @@ public class IngenicoManager
                 var indices = new List<int>();
                 for (int i = 0; i < wantedCount; i++)
                 {
-                    var slot = arr[i] as Newtonsoft.Json.Linq.JObject;
+                    var slot = arr[i] as JObject;
                     var taxIdxToken = slot?["u8TaxIndex"];
                     if (taxIdxToken == null) taxIdxToken = slot?["U8TaxIndex"] ?? slot?["taxIndex"] ?? slot?["TaxIndex"];
                     indices.Add(taxIdxToken == null ? -1 : taxIdxToken.ToObject<int>());
@@ -2318,7 +2318,7 @@ public class IngenicoManager
             }
 
             // Step 3 — write back the whole root object.
-            string rootPatched = rootJson.ToString(Newtonsoft.Json.Formatting.None);
+            string rootPatched = rootJson.ToString(Formatting.None);
             byte[] jsonIn  = Encoding.UTF8.GetBytes(rootPatched + "\0");
             byte[] jsonOut = new byte[65536];
 
@@ -2506,7 +2506,7 @@ public class IngenicoManager
                 string jsonStr = Encoding.UTF8.GetString(buffer).TrimEnd('\0');
                 if (!string.IsNullOrWhiteSpace(jsonStr))
                 {
-                    return Newtonsoft.Json.JsonConvert.DeserializeObject(jsonStr);
+                    return JsonConvert.DeserializeObject(jsonStr);
                 }
                 return null;
             }
@@ -2537,7 +2537,7 @@ public class IngenicoManager
                         flag = (uint)invoice.Flag
                     };
 
-                    string invoiceJson = Newtonsoft.Json.JsonConvert.SerializeObject(invoiceInfo);
+                    string invoiceJson = JsonConvert.SerializeObject(invoiceInfo);
                     byte[] jsonInvoice = Encoding.UTF8.GetBytes(invoiceJson + "\0");
                     byte[] jsonInvoiceOut = new byte[4096];
                     byte[] ticketOut = new byte[65536];
@@ -2593,7 +2593,7 @@ public class IngenicoManager
                         ettn = onlineInvoice.Ettn ?? ""
                     };
 
-                    string onlineInvoiceJson = Newtonsoft.Json.JsonConvert.SerializeObject(onlineInvoiceInfo);
+                    string onlineInvoiceJson = JsonConvert.SerializeObject(onlineInvoiceInfo);
                     byte[] jsonOnlineInvoice = Encoding.UTF8.GetBytes(onlineInvoiceJson + "\0");
                     byte[] ticketOut = new byte[65536];
 
@@ -2811,7 +2811,7 @@ public class IngenicoManager
                         KDVDahil = data.KDVDahil ? 1 : 0  // int (0/1)
                     };
 
-                    string gpJson = Newtonsoft.Json.JsonConvert.SerializeObject(jsonGP);
+                    string gpJson = JsonConvert.SerializeObject(jsonGP);
                     byte[] jsonInput = Encoding.UTF8.GetBytes(gpJson + "\0");
                     byte[] ticketOut = new byte[65536];
 
@@ -3037,7 +3037,7 @@ public class IngenicoManager
                 ecrSerialNumber = pairingData.EcrSerialNumber
             };
 
-            string jsonStr = Newtonsoft.Json.JsonConvert.SerializeObject(jsonData);
+            string jsonStr = JsonConvert.SerializeObject(jsonData);
             byte[] jsonBytes = Encoding.UTF8.GetBytes(jsonStr + "\0");
             byte[] respOut = new byte[65536];
 
