@@ -24,35 +24,35 @@ namespace IntegrationHub
         private static extern nint createCommunication([MarshalAs(UnmanagedType.BStr)] string companyName);
 
         [DllImport(TokenDllName, EntryPoint = "deleteCommunication", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void deleteCommunication(nint androidCommunicationPtr);
+        private static extern void deleteCommunication(nint communicationPtr);
 
         [DllImport(TokenDllName, EntryPoint = "reconnect", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void reconnect(nint androidCommunicationPtr);
+        private static extern void reconnect(nint communicationPtr);
 
         [DllImport(TokenDllName, EntryPoint = "getActiveDeviceIndex", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int getActiveDeviceIndex(nint androidCommunicationPtr);
+        private static extern int getActiveDeviceIndex(nint communicationPtr);
 
         [DllImport(TokenDllName, EntryPoint = "sendBasket", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int sendBasket(nint androidCommunicationPtr, [MarshalAs(UnmanagedType.BStr)] string jsonData);
+        private static extern int sendBasket(nint communicationPtr, [MarshalAs(UnmanagedType.BStr)] string jsonData);
 
         [DllImport(TokenDllName, EntryPoint = "sendPayment", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int sendPayment(nint androidCommunicationPtr, [MarshalAs(UnmanagedType.BStr)] string jsonData);
+        private static extern int sendPayment(nint communicationPtr, [MarshalAs(UnmanagedType.BStr)] string jsonData);
 
         [DllImport(TokenDllName, EntryPoint = "getFiscalInfo", CharSet = CharSet.Auto, CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.BStr)]
-        private static extern string getFiscalInfo(nint androidCommunicationPtr);
+        private static extern string getFiscalInfo(nint communicationPtr);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate void SerialInCallback(int type, [MarshalAs(UnmanagedType.BStr)] string value);
 
         [DllImport(TokenDllName, EntryPoint = "setSerialInCallback", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void setSerialInCallback(nint androidCommunicationPtr, [MarshalAs(UnmanagedType.FunctionPtr)] SerialInCallback callback);
+        private static extern void setSerialInCallback(nint communicationPtr, [MarshalAs(UnmanagedType.FunctionPtr)] SerialInCallback callback);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate void DeviceStateCallback(bool isDeviceConnected, [MarshalAs(UnmanagedType.BStr)] string id);
 
         [DllImport(TokenDllName, EntryPoint = "setDeviceStateCallback", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void setDeviceStateCallback(nint androidCommunicationPtr, [MarshalAs(UnmanagedType.FunctionPtr)] DeviceStateCallback callback);
+        private static extern void setDeviceStateCallback(nint communicationPtr, [MarshalAs(UnmanagedType.FunctionPtr)] DeviceStateCallback callback);
 
         [DllImport("kernel32", EntryPoint = "LoadLibrary", CharSet = CharSet.Auto, SetLastError = true)]
         static extern IntPtr LoadLibrary(string path);
